@@ -50,10 +50,9 @@ namespace Updater {
 						throw new FileNotFoundException("Current program file, or new program file does not exists!");
 					}
 
-					// Delete comes before Move because File.Move fails when the destination
-					// already exists; if Move then fails, the old file is already gone.
-					File.Delete(ProgramPath);
-					File.Move(NewProgramPath, ProgramPath);
+					// Move overwrites the current program file only when it succeeds, so a failed
+					// Move leaves the old file in place.
+					File.Move(NewProgramPath, ProgramPath, true);
 				}
 				catch (Exception e) {
 					WriteLineColor($"[Error]: {e.Message}", ConsoleColor.Red);

@@ -30,6 +30,21 @@ namespace Updater.Tests {
 		}
 
 		[Fact]
+		public void FailedMoveKeepsCurrentProgram() {
+			string program = Script("upd_keep", "exit 0");
+			string before = File.ReadAllText(program);
+			string locked = Directory.CreateDirectory(Path.Combine(dir, "locked")).FullName;
+			string update = Script("locked/upd_keep_new", "exit 1");
+			// An immutable folder denies moving the new version out of it, even to root.
+			Process.Start("chattr", ["+i", locked]).WaitForExit();
+			(int code, string output) = PressKey(Start(program, update), 0);
+			Process.Start("chattr", ["-i", locked]).WaitForExit();
+			Assert.Contains("\u001b[31m[Error]:", output);
+			Assert.Equal(255, code);
+			Assert.Equal(before, File.ReadAllText(program));
+		}
+
+		[Fact]
 		public void WaitsWhileProgramRuns() {
 			string program = Path.Combine(dir, "upd_wait");
 			string update = Script("upd_wait_new", "exit 0");
